@@ -163,7 +163,7 @@ public sealed class DisplayController : INotifyPropertyChanged
         get => testPattern;
         set => Set(ref testPattern, value);
     }
-    private TestPattern testPattern = TestPattern.Ascii;
+    private TestPattern testPattern = TestPattern.Alphabet;
 
     public string TestCustomText
     {
@@ -817,7 +817,7 @@ public sealed class DisplayController : INotifyPropertyChanged
                 // commands and unsolicited values are always applied.
                 Apply(ev.Name!, ev.Value!, fromPoll: current is { IsSet: false });
                 break;
-            case SmartEventKind.Async:
+            case SmartEventKind.Unsolicited:
                 Append(new LogEntry(DateTime.Now, LogKind.Async,
                     "Am Gerät geändert: " + ev.Name + "=" + ev.Value,
                     Array.Empty<byte>()));
