@@ -12,10 +12,11 @@ namespace RXQXRemote;
 /// </summary>
 public static class Program
 {
-    /// <summary>Enums als Namen, wie in der Einstellungsdatei.</summary>
+    /// <summary>Enums als Namen, wie in der Einstellungsdatei; Umlaute bleiben lesbar.</summary>
     private static readonly JsonSerializerOptions Json = new()
     {
         WriteIndented = true,
+        Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
         Converters = { new JsonStringEnumConverter() },
     };
 
