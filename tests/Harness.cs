@@ -57,8 +57,8 @@ public sealed class Harness : IDisposable
     /// <summary>Verbindet und wartet, bis die Abfragen nach dem Verbinden beantwortet sind.</summary>
     public void Connect(string path = DisplayController.SimulatorID)
     {
-        Do(c => { c.SelectedPath = path; c.Connect(); });
-        Until(c => c.Log.Any(e => e.Kind == LogKind.Rx && e.Text.Contains("statereporting=")));
+        var before = On(c => { var count = c.Log.Count; c.SelectedPath = path; c.Connect(); return count; });
+        Until(c => c.Log.Skip(before).Any(e => e.Kind == LogKind.Rx && e.Text.Contains("statereporting=")));
     }
 
     public void Dispose()
