@@ -78,18 +78,16 @@ public static class Program
                         : p.HasDefaultValue ? p.DefaultValue : throw new ArgumentException($"„{p.Name}“ fehlt.")).ToArray();
                     target = method.Invoke(target, BindingFlags.DoNotWrapExceptions, null, arguments, null);
                     if (last && method.ReturnType == typeof(void)) { return; }
-                    type = method.ReturnType;
                     break;
                 case PropertyInfo property when last && values.Length > 0:
+                    if (property.GetSetMethod() is null) { throw new ArgumentException($"„{property.Name}“ lässt sich nicht setzen."); }
                     property.SetValue(target, Convert(values, property.PropertyType), BindingFlags.DoNotWrapExceptions, null, null, null);
                     return;
                 case PropertyInfo property:
                     target = property.GetValue(target);
-                    type = property.PropertyType;
                     break;
                 case FieldInfo field:
                     target = field.GetValue(target);
-                    type = field.FieldType;
                     break;
                 }
                 if (!last && target is null) { throw new ArgumentException($"„{path[i]}“ ist leer."); }
