@@ -40,6 +40,14 @@ public static class Program
             while (Console.ReadLine() is { } line) { loop.Post(_ => Execute(controller, line), null); }
             loop.Post(_ => { controller.Disconnect(); loop.Complete(); }, null);
         }) { IsBackground = true }.Start();
+        // Wandler kommen und gehen als Gerätedateien in /dev; unter Windows gibt es kein /dev.
+        using var devices = Directory.Exists("/dev") ? new FileSystemWatcher("/dev") : null;
+        if (devices is not null)
+        {
+            devices.Created += (_, _) => loop.Post(_ => controller.UsbChanged(), null);
+            devices.Deleted += (_, _) => loop.Post(_ => controller.UsbChanged(), null);
+            devices.EnableRaisingEvents = true;
+        }
         loop.Run();
         return 0;
     }
