@@ -990,6 +990,7 @@ public sealed class DisplayController : INotifyPropertyChanged
     {
         if (!IsConnected) { AddError("Erst verbinden."); return; }
         StopTestOutput();
+        StopLoopback();
         // Raw mode also stops the poller and drops the queue so only loopback packets are on the
         // wire.
         RawMode = true; // kein SMART-Geplänkel zwischen die Bytes mischen

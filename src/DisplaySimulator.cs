@@ -22,6 +22,7 @@ public sealed class DisplaySimulator
     private readonly object gate = new();
     private readonly StringBuilder line = new();
     private bool stopped;
+    private Task sending = Task.CompletedTask;   // zuletzt eingereihte Ausgabe, nur unter gate gesetzt
 
     public DisplaySimulator(DisplaySeries series = DisplaySeries.QX, bool loopback = false)
     {
@@ -132,9 +133,10 @@ public sealed class DisplaySimulator
     private void Send(string text) => Emit(Encoding.ASCII.GetBytes(text));
     /// <summary>
     /// Each reply goes out after a short delay on the thread pool, so Output fires outside the lock
-    /// and off the caller's thread; replies from separate calls may arrive in any order.
+    /// and off the caller's thread; each waits for the one before, so replies keep their order as
+    /// on a serial line.
     /// </summary>
-    private void Emit(byte[] bytes) => Task.Run(async () => { await Task.Delay(2);
+    private void Emit(byte[] bytes) => sending = sending.ContinueWith(async _ => { await Task.Delay(2);
         // A Stop between queuing and sending suppresses the reply.
-        lock (gate) { if (stopped) return; } Output?.Invoke(bytes); });
+        lock (gate) { if (stopped) return; } Output?.Invoke(bytes); }, TaskScheduler.Default).Unwrap();
 }

@@ -136,6 +136,19 @@ public class ControllerTests
         Thread.Sleep(300);
         Assert.Equal(sent + 13, h.On(c => c.TxCount));
         Assert.Equal("44", h.On(c => c.Simulator!.State["volume"]));
+
+        // Mit CR+LF beantwortet die Anzeige jede Zeile und die leere danach – in dieser Reihenfolge.
+        var before = h.On(c => c.Log.Count);
+        h.Do(c =>
+        {
+            c.Settings = c.Settings with { LineEnding = LineEnding.CrLf };
+            for (var i = 0; i < 20; i++) { c.SendRaw("get volume"); }
+        });
+        // Die erste Zeile beginnt noch mit dem 0xFF von eben.
+        var expected = "\r\ninvalid cmd\r\n>\r\n>" + string.Concat(Enumerable.Repeat("\r\nvolume=44\r\n>\r\n>", 19));
+        string Replies(DisplayController c) => Encoding.ASCII.GetString(c.Log.Skip(before).Where(e => e.Kind == LogKind.Rx).SelectMany(e => e.Bytes).ToArray());
+        h.Until(c => Replies(c).Length >= expected.Length);
+        Assert.Equal(expected, h.On(Replies));
     }
 
     [Fact]
