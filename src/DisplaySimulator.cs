@@ -1,11 +1,4 @@
-using System;
-using System.Collections.Generic;
-using System.IO.Ports;
-using System.Linq;
 using System.Text;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Threading.Tasks;
 
 namespace RXQXRemote;
 

@@ -1,8 +1,4 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
 using System.IO.Ports;
-using System.Linq;
 using System.Text.Json;
 
 namespace RXQXRemote;
@@ -32,7 +28,7 @@ public sealed class Preferences
     /// <summary>
     /// Enums are stored as names, so a reordered enum does not change saved meaning.
     /// </summary>
-    static readonly System.Text.Json.JsonSerializerOptions Options = new()
+    static readonly JsonSerializerOptions Options = new()
     {
         WriteIndented = true,
         Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() },

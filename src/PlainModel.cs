@@ -1,5 +1,3 @@
-using System;
-using System.Linq;
 using System.Text;
 
 namespace RXQXRemote;
@@ -13,7 +11,7 @@ public sealed record LogEntry(DateTime Date, LogKind Kind, string Text, byte[] B
 
     /// <summary>Control-Zeichen gefahrlos darstellen: CR und LF bekommen eigene
     /// Symbole, damit eine Zeile nie wie zwei aussieht.</summary>
-    public static string Visible(System.Collections.Generic.IEnumerable<byte> bytes)
+    public static string Visible(IEnumerable<byte> bytes)
     {
         var sb = new StringBuilder();
         foreach (var b in bytes)
@@ -108,7 +106,7 @@ public sealed class LoopbackStats
         return head.Concat(body).Concat(new byte[] { (byte)'\r', (byte)'\n' }).ToArray();
     }
 
-    public static LoopbackResult Compare(byte[] sent, System.Collections.Generic.IReadOnlyList<byte> received)
+    public static LoopbackResult Compare(byte[] sent, IReadOnlyList<byte> received)
     {
         // An empty echo is loss, checked before any byte comparison.
         if (received.Count == 0) return new(LoopbackResultKind.Lost);
