@@ -39,12 +39,12 @@ public sealed record SerialSettings
     /// flags are ignored here.
     /// </summary>
     public bool IsSmartLine =>
-        BaudRate == 19200
-        && DataBits == 8
-        && Parity == Parity.None
-        && StopBits == StopBits.One
-        && FlowControl == FlowControl.None
-        && LineEnding == LineEnding.Cr;
+        BaudRate == SmartDefault.BaudRate
+        && DataBits == SmartDefault.DataBits
+        && Parity == SmartDefault.Parity
+        && StopBits == SmartDefault.StopBits
+        && FlowControl == SmartDefault.FlowControl
+        && LineEnding == SmartDefault.LineEnding;
 
     /// <summary>Zeilenende als Bytes.</summary>
     public byte[] LineEndingBytes => LineEnding switch
