@@ -289,13 +289,13 @@ public sealed class DisplayController : INotifyPropertyChanged
 
         // Auto-connect needs both the start flag and the stored AutoReconnect preference; a
         // remembered simulator is ignored here too.
-        if (autoConnectOnStart && AutoReconnect && prefs.LastPort is { } last2 &&
-            !last2.StartsWith("simulator://"))
+        if (autoConnectOnStart && AutoReconnect && prefs.LastPort is { } remembered &&
+            !remembered.StartsWith("simulator://"))
         {
-            WantedPath = last2;
-            if (Ports.Any(p => p.Path == last2))
+            WantedPath = remembered;
+            if (Ports.Any(p => p.Path == remembered))
             {
-                selectedPath = last2;
+                selectedPath = remembered;
                 // Posted rather than called, so the connection starts after construction finishes
                 // and the shell has had a chance to subscribe to PropertyChanged.
                 this.post(Connect);

@@ -2,7 +2,7 @@ using System.Text;
 
 namespace RXQXRemote;
 
-/// <summary>Ein Eintrag des Protokoll-Protokolls – fremde Mitteilungen (Async,
+/// <summary>Ein Eintrag des Protokolls – fremde Mitteilungen (Async,
 /// Fehler, Ankommendes) sind hier sichtbar.</summary>
 public sealed record LogEntry(DateTime Date, LogKind Kind, string Text, byte[] Bytes)
 {
